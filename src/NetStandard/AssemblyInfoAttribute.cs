@@ -1,0 +1,10 @@
+namespace LogicNP.CryptoLicensing.NetStandard
+{
+	using System;
+	class AssemblyInfoAttribute: Attribute 
+	{
+		public AssemblyInfoAttribute(string str)
+		{
+		}
+	}
+}
