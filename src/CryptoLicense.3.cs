@@ -204,11 +204,11 @@ namespace LogicNP.CryptoLicensing
                     {
                         if (activeColor - HideActivator.ReduceView > 0)
                         {
-                            // Both the due time and the period are colorCache minutes. Each tick,
-                            // SplitImage adds colorCache to ReduceView. For example, with
-                            // activeColor 120, colorCache 10 and ReduceView 115, the budget of 5
-                            // is above 0, so the timer starts; the first tick makes ReduceView
-                            // 125, which is at least 120, so the limit is reported.
+                            // Both the due time and the period are colorCache minutes (one). Each
+                            // tick, SplitImage adds colorCache to ReduceView. For example, with
+                            // activeColor 120 and ReduceView 115, the budget of 5 is above 0, so
+                            // the timer starts; the fifth tick makes ReduceView 120, which is at
+                            // least 120, so the limit is reported.
                             userDataCount = new ConnectionTable((uint)colorCache * (uint)1000 * (uint)60, (uint)colorCache * (uint)1000 * (uint)60,
                                 new EventHandler(SplitImage));
                         }
@@ -529,7 +529,7 @@ namespace LogicNP.CryptoLicensing
                         return AddinInfo.ShowReference(path);
                 }
                 bool flag = false;
-                bool verified = BuilderOptions.PublishEmulator(path, true, ref flag);
+                bool verified = BuilderOptions.StrongNameSignatureVerificationEx(path, true, ref flag);
                 return flag & verified;
             }
             catch (DllNotFoundException)
@@ -627,7 +627,7 @@ namespace LogicNP.CryptoLicensing
                 // The timer is released and then cleared, so repeated calls do nothing.
                 if (rootName != null)
                 {
-                    rootName.CopyDomain();
+                    rootName.Stop();
                     rootName = LogicNP.CryptoLicensing.NetStandard.MenuService.filterList;
                 }
             }
@@ -671,7 +671,7 @@ namespace LogicNP.CryptoLicensing
                 // The timer is released and then cleared, so repeated calls do nothing.
                 if (userDataCount != null)
                 {
-                    userDataCount.CopyDomain();
+                    userDataCount.Stop();
                     userDataCount = LogicNP.CryptoLicensing.NetStandard.MenuService.filterList;
                 }
             }

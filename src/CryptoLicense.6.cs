@@ -802,13 +802,13 @@ namespace LogicNP.CryptoLicensing
                         // At most one transform is applied to the key bytes: BatchBuildRegistry
                         // takes priority over QuoteMemory, and neither runs when ChangePlugin is
                         // set.
-                        if (!this.ChangePlugin)
+                        if (!CryptoLicense.get_ChangePlugin())
                         {
-                            if (this.BatchBuildRegistry)
+                            if (CryptoLicense.get_BatchBuildRegistry())
                             {
                                 WindowInfo.TestActivator(array);
                             }
-                            else if (this.QuoteMemory)
+                            else if (CryptoLicense.get_QuoteMemory())
                             {
                                 Array.Reverse(array);
                             }

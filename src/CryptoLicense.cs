@@ -47,7 +47,8 @@ namespace LogicNP.CryptoLicensing
 		private static int activeQuery;
 		private GetLocalMachineCodeEventHandler propStoreDisposed;
 		private static byte[] currentNames;
-		internal static int colorCache;
+		// Minutes between cumulative-runtime ticks.
+		internal static int colorCache = 1;
 		private EventHandler userDataMap;
 		private ConnectionTable rootName;
 		private EventHandler outputDisposed;
@@ -243,7 +244,7 @@ namespace LogicNP.CryptoLicensing
 			{
 				// Serials are rejected here because they must go through GetLicenseFromSerial;
 				// assigning one directly throws before any state changes.
-				if (this.IsSerial(value))
+				if (CryptoLicense.IsSerial(value))
 					throw new Exception("Serial specified. Use the GetLicenseFromSerial method instead of directly specifying a serial");
 
 				this.parentGenerator = WindowInfo.UnregisterAddin(value);
@@ -566,7 +567,7 @@ namespace LogicNP.CryptoLicensing
 
 				// The cast truncates to whole minutes. Example: 90.7 minutes since the recorded
 				// start gives 90, and with MaxRuntime 120 RemainingRuntime returns 30.
-				return (this.optionsInitialized & ActivatorToken.childPropStore) != 0 ? (Int16)(DateTime.Now - this.rootName.parentGenerator).TotalMinutes : (Int16)0;
+				return (this.optionsInitialized & ActivatorToken.childPropStore) != 0 ? (Int16)(DateTime.Now - this.rootName.startTime).TotalMinutes : (Int16)0;
 			}
 		}
 
@@ -629,16 +630,16 @@ namespace LogicNP.CryptoLicensing
 			{
 				this.ValidateSignature();
 
-				// Reads and writes pass through get_HideActivator only while the colorCache flag
+				// Reads and writes pass through HideActivator only while the colorCache flag
 				// is set. Otherwise the getter returns zero and the setter does nothing.
-				return (this.optionsInitialized & ActivatorToken.colorCache) != 0 ? (short)this.get_HideActivator().get_ReduceView() : (short)0;
+				return (this.optionsInitialized & ActivatorToken.colorCache) != 0 ? (short)this.HideActivator.ReduceView : (short)0;
 			}
 			set
 			{
 				this.ValidateSignature();
 
 				if ((this.optionsInitialized & ActivatorToken.colorCache) != 0)
-					this.get_HideActivator().set_ReduceView(value);
+					this.HideActivator.ReduceView = value;
 			}
 		}
 
