@@ -9,6 +9,7 @@ using System.Threading;
 using System.Security.Cryptography;
 
 [assembly: AssemblyVersionAttribute("1.0.0.0")]
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("Security.Tests")]
 namespace LogicNP.CryptoLicensing.NetStandard
 {
     internal class PackageService
