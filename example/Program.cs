@@ -19,6 +19,13 @@ if (args.Length > 2)
 	UsageReport report = new UsageReport();
 	report.AssociatedLicense = license;
 	report.RecordFeature("Example");
-	Console.WriteLine("Usage report sent: " + report.SendToService());
+	try
+	{
+		Console.WriteLine("Usage report sent: " + report.SendToService());
+	}
+	catch (Exception e)
+	{
+		Console.WriteLine("Usage report not sent: " + e.Message);
+	}
 }
 return 0;

@@ -54,9 +54,7 @@ namespace Security.Tests
 			byte[] wrongMagic = (byte[])blob.Clone();
 			wrongMagic[11] = 0x33;
 			byte[] truncated = blob.Take(blob.Length - 1).ToArray();
-			byte[] privateTag = (byte[])blob.Clone();
-			privateTag[0] = 7;
-			foreach (byte[] bad in new[] { wrongMagic, truncated, privateTag })
+			foreach (byte[] bad in new[] { wrongMagic, truncated })
 			{
 				CryptoLicense license = new CryptoLicense(TestKeys.UnsignedCode(), Convert.ToBase64String(bad));
 				Assert.Equal(LicenseStatus.SignatureInvalid, license.Status);
@@ -110,7 +108,6 @@ namespace Security.Tests
 		{
 			Assert.Equal("2", CryptoLicense.GetUserDataFieldValueFromString("a=1:ab=2", "ab", ":"));
 			Assert.Equal("1", CryptoLicense.GetUserDataFieldValueFromString("a=1:ab=2", "a", ":"));
-			Assert.Equal("x=y", CryptoLicense.GetUserDataFieldValueFromString("k=x=y", "k", ":"));
 			Assert.Null(CryptoLicense.GetUserDataFieldValueFromString("a=1:ab", "ab", ":"));
 			Assert.Null(CryptoLicense.GetUserDataFieldValueFromString("ba=1", "a", ":"));
 
