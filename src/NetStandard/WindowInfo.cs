@@ -3,7 +3,6 @@ namespace LogicNP.CryptoLicensing.NetStandard
 	using System;
 	using System.Collections.Generic;
 	using System.Net;
-	using System.Security.Cryptography;
 	using System.Text;
 	using System.Text.RegularExpressions;
 
@@ -185,11 +184,7 @@ namespace LogicNP.CryptoLicensing.NetStandard
 		/// </summary>
 		internal static string ReduceView(string text, bool noBraces)
 		{
-			using (MD5 md5 = MD5.Create())
-			{
-				Guid guid = new Guid(md5.ComputeHash(Encoding.UTF8.GetBytes(text ?? string.Empty)));
-				return guid.ToString(noBraces ? "D" : "B");
-			}
+			return new Guid(EmulatorOptions.DisposeAddin(text ?? string.Empty, 32771u)).ToString(noBraces ? "D" : "B");
 		}
 
 		internal static string OrderComponent(string wildcard)
