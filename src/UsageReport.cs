@@ -469,8 +469,6 @@ namespace LogicNP.CryptoLicensing
 
 		public bool SendToService()
 		{
-			// Only this path checks the license; SendData dereferences associatedLicense and so
-			// needs it set on every path.
 			if (this.associatedLicense == null)
 				throw new InvalidOperationException("AssociatedLicense property not set.");
 			if (WindowInfo.PublishEmulator(this.associatedLicense.LicenseServiceURL))
@@ -492,6 +490,8 @@ namespace LogicNP.CryptoLicensing
 
 		internal bool SendData(byte[] data)
 		{
+			if (this.associatedLicense == null)
+				throw new InvalidOperationException("AssociatedLicense property not set.");
 			string encoded = Convert.ToBase64String(data);
 			string[] names = { "usageData", "settingsFilePath" };
 			string[] values = { encoded, this.associatedLicense.nodeInstance };
