@@ -567,7 +567,7 @@ namespace LogicNP.CryptoLicensing
         {
             get
             {
-                bool b = AllocateFile();
+                AllocateFile();
                 return reasonHeader;
             }
             set
@@ -593,7 +593,7 @@ namespace LogicNP.CryptoLicensing
         /// </summary>
         public string GetRunTimeLicenseCode()
         {
-            bool b = AllocateFile();
+            AllocateFile();
             try
             {
                 // When an explicit run-time code is set, it is returned as-is.

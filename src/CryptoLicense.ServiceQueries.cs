@@ -23,7 +23,7 @@ namespace LogicNP.CryptoLicensing {
 		/// </summary>
 		[ComVisible(false)]
         public Dictionary<string, string> ParseUserData(string separator) {
-			bool valid = AllocateFile();
+			AllocateFile();
 			return ParseStringGetValues(this.urlInstance, separator);
 		}
 

@@ -16,7 +16,7 @@ public partial class CryptoLicense
       get {
          // AllocateFile runs before every read so that the stored fields and flags are current;
          // its result is not used here.
-         bool loaded = AllocateFile();
+         AllocateFile();
          return childId;
       }
       set {
@@ -78,7 +78,7 @@ public partial class CryptoLicense
    public bool HasMaxUsageDays
    {
       get {
-         bool loaded = AllocateFile();
+         AllocateFile();
          // This flag is kept in step with MaxUsageDays by its setter, so it is false whenever the
          // limit is 0 or less or short.MaxValue.
          return (optionsInitialized & ActivatorToken.idCount) != 0;
@@ -91,7 +91,7 @@ public partial class CryptoLicense
    public short MaxUniqueUsageDays
    {
       get {
-         bool loaded = AllocateFile();
+         AllocateFile();
          return previousPropStore;
       }
       set {
@@ -122,7 +122,7 @@ public partial class CryptoLicense
          return 0;
       }
       set {
-         bool loaded = AllocateFile();
+         AllocateFile();
          if ((optionsInitialized & ActivatorToken.colorCache) != 0) HideActivator.OrderView = value;
       }
    }
@@ -158,7 +158,7 @@ public partial class CryptoLicense
    public short MaxExecutions
    {
       get {
-         bool loaded = AllocateFile();
+         AllocateFile();
          return logID;
       }
       set {
@@ -184,12 +184,12 @@ public partial class CryptoLicense
    public short CurrentExecutions
    {
       get {
-         bool loaded = AllocateFile();
+         AllocateFile();
          if ((optionsInitialized & ActivatorToken.colorCache) != 0) return (short)HideActivator.ClearPciture;
          return 0;
       }
       set {
-         bool loaded = AllocateFile();
+         AllocateFile();
          if ((optionsInitialized & ActivatorToken.colorCache) != 0) HideActivator.ClearPciture = value;
       }
    }
@@ -213,7 +213,7 @@ public partial class CryptoLicense
    public bool HasMaxExecutions
    {
       get {
-         bool loaded = AllocateFile();
+         AllocateFile();
          return (optionsInitialized & ActivatorToken.filterInitialized) != 0;
       }
    }
@@ -224,7 +224,7 @@ public partial class CryptoLicense
    public bool ValidAtDesignTime
    {
       get {
-         bool loaded = AllocateFile();
+         AllocateFile();
          return (optionsInitialized & ActivatorToken.parentGenerator) != 0;
       }
       set {
@@ -244,7 +244,7 @@ public partial class CryptoLicense
    public bool ValidAtRunTime
    {
       get {
-         bool loaded = AllocateFile();
+         AllocateFile();
          return (optionsInitialized & ActivatorToken.currentContainer) != 0;
       }
       set {
@@ -262,7 +262,7 @@ public partial class CryptoLicense
    public bool ActivationsAreFloating
    {
       get {
-         bool loaded = AllocateFile();
+         AllocateFile();
          return (optionsInitialized & ActivatorToken.firstNames) != 0;
       }
       set {
@@ -280,7 +280,7 @@ public partial class CryptoLicense
    public bool NotifyServiceOnValidation
    {
       get {
-         bool loaded = AllocateFile();
+         AllocateFile();
          return (optionsInitialized & ActivatorToken.logID) != 0;
       }
       set {
@@ -298,7 +298,7 @@ public partial class CryptoLicense
    public bool EnableTamperChecking
    {
       get {
-         bool loaded = AllocateFile();
+         AllocateFile();
          return (optionsInitialized & ActivatorToken.captionToken) != 0;
       }
       set {
@@ -316,7 +316,7 @@ public partial class CryptoLicense
    public bool EnableAntiDebuggerProtection
    {
       get {
-         bool loaded = AllocateFile();
+         AllocateFile();
          return (optionsInitialized & ActivatorToken.syncObjectInstance) != 0;
       }
       set {

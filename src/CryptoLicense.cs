@@ -442,7 +442,7 @@ namespace LogicNP.CryptoLicensing
 				bool createdMutex = false;
 				try
 				{
-					bool valid = this.ValidateSignature();
+					this.ValidateSignature();
               
 
 					// Without an instance limit no count is kept, so zero is reported.
