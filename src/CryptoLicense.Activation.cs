@@ -16,7 +16,7 @@ namespace LogicNP.CryptoLicensing
     /// </summary>
     public partial class CryptoLicense
     {
-        #region Step 1. Software Activation
+        #region Software Activation
 
         /// <summary>
         /// Activate a software with the specified serial number and optional user data. 
