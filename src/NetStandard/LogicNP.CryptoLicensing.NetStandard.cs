@@ -71,8 +71,7 @@ namespace LogicNP.CryptoLicensing.NetStandard
 
 			while (reader.Read())
 			{
-				System.Xml.XmlNodeType nodeType = reader.NodeType;
-				switch (nodeType)
+				switch (reader.NodeType)
 				{
 					case XmlNodeType.Element:
 						bool isEmpty = reader.IsEmptyElement;
@@ -134,9 +133,9 @@ namespace LogicNP.CryptoLicensing.NetStandard
 			{
 				if (this.attributes != null)
 				{
-					object value = this.attributes[key];
+					string value = this.attributes[key];
 					if (value != null)
-						result = int.Parse((string)value, System.Globalization.CultureInfo.InvariantCulture.NumberFormat);
+						result = int.Parse(value, System.Globalization.CultureInfo.InvariantCulture.NumberFormat);
 				}
 			}
 			catch
@@ -152,9 +151,9 @@ namespace LogicNP.CryptoLicensing.NetStandard
 			{
 				if (this.attributes != null)
 				{
-					object value = this.attributes[key];
+					string value = this.attributes[key];
 					if (value != null)
-						result = long.Parse((string)value, System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture.NumberFormat);
+						result = long.Parse(value, System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture.NumberFormat);
 				}
 			}
 			catch
@@ -170,9 +169,9 @@ namespace LogicNP.CryptoLicensing.NetStandard
 			{
 				if (this.attributes != null)
 				{
-					object value = this.attributes[key];
+					string value = this.attributes[key];
 					if (value != null)
-						result = float.Parse((string)value, System.Globalization.CultureInfo.InvariantCulture.NumberFormat);
+						result = float.Parse(value, System.Globalization.CultureInfo.InvariantCulture.NumberFormat);
 				}
 			}
 			catch
@@ -192,10 +191,10 @@ namespace LogicNP.CryptoLicensing.NetStandard
 			{
 				if (this.attributes != null)
 				{
-					object value = this.attributes[key];
+					string value = this.attributes[key];
 					if (value != null)
 					{
-						long ticks = long.Parse((string)value, System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture.NumberFormat);
+						long ticks = long.Parse(value, System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture.NumberFormat);
 						result = new DateTime(ticks);
 					}
 				}
@@ -213,9 +212,9 @@ namespace LogicNP.CryptoLicensing.NetStandard
 			{
 				if (this.attributes != null)
 				{
-					object value = this.attributes[key];
+					string value = this.attributes[key];
 					if (value != null)
-						result = bool.Parse((string)value);
+						result = bool.Parse(value);
 				}
 			}
 			catch
@@ -231,9 +230,9 @@ namespace LogicNP.CryptoLicensing.NetStandard
 			{
 				if (this.attributes != null)
 				{
-					object value = this.attributes[key];
+					string value = this.attributes[key];
 					if (value != null)
-						result = (string)value;
+						result = value;
 				}
 			}
 			catch
