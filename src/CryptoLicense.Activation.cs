@@ -107,7 +107,7 @@ namespace LogicNP.CryptoLicensing
             // lost.
             add
             {
-                InitWebRequestEventHandler localOnProcess = this.handlerInstance;
+                InitWebRequestEventHandler localOnProcess = this.initWebRequestHandler;
                 InitWebRequestEventHandler compareOnProcess;
                 do
                 {
@@ -115,14 +115,14 @@ namespace LogicNP.CryptoLicensing
                     InitWebRequestEventHandler processHandler = 
                         (InitWebRequestEventHandler)Delegate.Combine(compareOnProcess, value);
                     localOnProcess = Interlocked.CompareExchange<InitWebRequestEventHandler>(
-                        ref this.handlerInstance, processHandler, compareOnProcess);
+                        ref this.initWebRequestHandler, processHandler, compareOnProcess);
 
                 } while ((object)localOnProcess != (object)compareOnProcess);
             }
             // This is the lock-free counterpart of add, with the same retry rule.
             remove
             {
-                InitWebRequestEventHandler localOnProcess = this.handlerInstance;
+                InitWebRequestEventHandler localOnProcess = this.initWebRequestHandler;
                 InitWebRequestEventHandler compareOnProcess;
                 do
                 {
@@ -130,7 +130,7 @@ namespace LogicNP.CryptoLicensing
                     InitWebRequestEventHandler processHandler = 
                         (InitWebRequestEventHandler)Delegate.Remove(compareOnProcess, value);
                     localOnProcess = Interlocked.CompareExchange<InitWebRequestEventHandler>(
-                        ref this.handlerInstance, processHandler, compareOnProcess);
+                        ref this.initWebRequestHandler, processHandler, compareOnProcess);
 
                 } while ((object)localOnProcess != (object)compareOnProcess);
             }
@@ -138,10 +138,10 @@ namespace LogicNP.CryptoLicensing
 
         public virtual void InitWebRequest(HttpWebRequest request)
         {
-            if (this.handlerInstance != null)
+            if (this.initWebRequestHandler != null)
             {
                 InitWebRequestEventArgs ea = new InitWebRequestEventArgs(request);
-                this.handlerInstance(this, ea);
+                this.initWebRequestHandler(this, ea);
             }
         }
 

@@ -151,10 +151,10 @@ namespace LogicNP.CryptoLicensing
         {
             if (key == null)
                 throw new ArgumentNullException("key");
-            // SortStore runs after every change to the custom-info store, so callers never see it
-            // unsorted.
-            CheckComponent.userDataInitialized[key] = value;
-            CheckComponent.SortStore();
+            // Save runs after every change to the custom-info store, so the stored copy is never
+            // behind.
+            CheckComponent.values[key] = value;
+            CheckComponent.Save();
         }
 
         public bool TryGetCustomInfo(string key, out string value)
@@ -163,8 +163,8 @@ namespace LogicNP.CryptoLicensing
                 throw new ArgumentNullException("key");            
             // value is null whenever the key is absent.
             value = null;
-            if (CheckComponent.userDataInitialized.ContainsKey(key)) {
-                value = CheckComponent.userDataInitialized[key];
+            if (CheckComponent.values.ContainsKey(key)) {
+                value = CheckComponent.values[key];
                 return true;
             }
             return false;
@@ -174,15 +174,15 @@ namespace LogicNP.CryptoLicensing
         {
             if (key == null)
                 throw new ArgumentNullException("key");
-            bool ignored = CheckComponent.userDataInitialized.Remove(key);
-            // SortStore runs even when nothing was removed.
-            CheckComponent.SortStore();
+            CheckComponent.values.Remove(key);
+            // Save runs even when nothing was removed.
+            CheckComponent.Save();
         }
 
         public void ResetCustomInfo()
         {
-            CheckComponent.userDataInitialized.Clear();
-            CheckComponent.SortStore();
+            CheckComponent.values.Clear();
+            CheckComponent.Save();
         }
 
         public event FloatingHeartBeatHandler FloatingHeartBeat

@@ -623,16 +623,16 @@ namespace LogicNP.CryptoLicensing {
                 // follow the same pattern.
                 LoadSaveCustomInfoEventHandler oldHandler, newHandler;
                 do {
-                    oldHandler = this.captionSet;
+                    oldHandler = this.loadCustomInfoHandler;
                     newHandler = (LoadSaveCustomInfoEventHandler)Delegate.Combine(oldHandler, value);
-                } while (System.Threading.Interlocked.CompareExchange(ref this.captionSet, newHandler, oldHandler) != oldHandler);
+                } while (System.Threading.Interlocked.CompareExchange(ref this.loadCustomInfoHandler, newHandler, oldHandler) != oldHandler);
             }
             remove {
                 LoadSaveCustomInfoEventHandler oldHandler, newHandler;
                 do {
-                    oldHandler = this.captionSet;
+                    oldHandler = this.loadCustomInfoHandler;
                     newHandler = (LoadSaveCustomInfoEventHandler)Delegate.Remove(oldHandler, value);
-                } while (System.Threading.Interlocked.CompareExchange(ref this.captionSet, newHandler, oldHandler) != oldHandler);
+                } while (System.Threading.Interlocked.CompareExchange(ref this.loadCustomInfoHandler, newHandler, oldHandler) != oldHandler);
             }
 		}
 
@@ -643,12 +643,12 @@ namespace LogicNP.CryptoLicensing {
 		/// CryptoLicense.LoadCustomInfo does NOT use .Net Isolated Storage; the functionality
 		/// is delegated to the user of the licensing module through the CryptoLicense.OnLoadCustomInfo event.</remarks>
 		protected internal virtual byte[] LoadCustomInfo() {
-			if (this.captionSet != null) {
+			if (this.loadCustomInfoHandler != null) {
 				LoadSaveCustomInfoEventArgs args = new LoadSaveCustomInfoEventArgs(AssemblyLayout.filterList);
-				this.captionSet(this, args);
-				// A handler that does not set userDataInitialized falls through to isolated
+				this.loadCustomInfoHandler(this, args);
+				// A handler that does not set Handled falls through to isolated
 				// storage, even though it ran.
-				if (args.userDataInitialized) return args.filterList;
+				if (args.handled) return args.data;
 			}
 
 			// The custom-info file name carries a "Custom" suffix, so it never collides with the
@@ -681,16 +681,16 @@ namespace LogicNP.CryptoLicensing {
             add {
                 LoadSaveCustomInfoEventHandler oldHandler, newHandler;
                 do {
-                    oldHandler = this.idToken;
+                    oldHandler = this.saveCustomInfoHandler;
                     newHandler = (LoadSaveCustomInfoEventHandler)Delegate.Combine(oldHandler, value);
-                } while (System.Threading.Interlocked.CompareExchange(ref this.idToken, newHandler, oldHandler) != oldHandler);
+                } while (System.Threading.Interlocked.CompareExchange(ref this.saveCustomInfoHandler, newHandler, oldHandler) != oldHandler);
             }
             remove {
                 LoadSaveCustomInfoEventHandler oldHandler, newHandler;
                 do {
-                    oldHandler = this.idToken;
+                    oldHandler = this.saveCustomInfoHandler;
                     newHandler = (LoadSaveCustomInfoEventHandler)Delegate.Remove(oldHandler, value);
-                } while (System.Threading.Interlocked.CompareExchange(ref this.idToken, newHandler, oldHandler) != oldHandler);
+                } while (System.Threading.Interlocked.CompareExchange(ref this.saveCustomInfoHandler, newHandler, oldHandler) != oldHandler);
             }
 		}
 
@@ -701,11 +701,11 @@ namespace LogicNP.CryptoLicensing {
 		/// CryptoLicense.SaveCustomInfo does NOT use .Net Isolated Storage; the functionality
 		/// is delegated to the user of the licensing module through the CryptoLicense.OnSaveCustomInfo event.</remarks>
 		protected internal virtual void SaveCustomInfo(byte[] info) {
-			if (this.idToken != null) {
+			if (this.saveCustomInfoHandler != null) {
 				LoadSaveCustomInfoEventArgs args = new LoadSaveCustomInfoEventArgs(info);
-				this.idToken(this, args);
-				// Once a handler sets userDataInitialized, nothing is written to isolated storage.
-				if (args.userDataInitialized) return;
+				this.saveCustomInfoHandler(this, args);
+				// Once a handler sets Handled, nothing is written to isolated storage.
+				if (args.handled) return;
 			}
 
 			string fileName = WindowInfo.ReduceView(this.parentGenerator + "Custom");

@@ -39,7 +39,7 @@ namespace LogicNP.CryptoLicensing
             {
                 // Same rule as above: the shared managerToken must refer back to the instance that
                 // now holds it.
-                this.managerToken.filterList = this;
+                this.managerToken.license = this;
             }
             this.timerHandle = src.timerHandle;
             // This runs last because it clears fields on src. Anything that reads those src fields
@@ -837,20 +837,20 @@ namespace LogicNP.CryptoLicensing
         {
             get
             {
-                return this.colorSet;
+                return this.serviceParamEncryptionMode;
             }
             set
             {
-                this.colorSet = value;
+                this.serviceParamEncryptionMode = value;
                 // This marks the mode as explicitly set, separate from the mode value itself.
-                this.activeSyncObject = true;
+                this.serviceParamEncryptionModeSet = true;
             }
         }
 
         [MethodImpl(MethodImplOptions.PreserveSig)]
         public string EncryptString(string str)
         {
-            if (this.colorSet == ServiceParamEncryptionMode.None)
+            if (this.serviceParamEncryptionMode == ServiceParamEncryptionMode.None)
             {
                 return str;
             }
@@ -863,7 +863,7 @@ namespace LogicNP.CryptoLicensing
             byte[] data = Encoding.UTF8.GetBytes(str);
             // In mode 0, a hash of the plain bytes is joined with bytes encrypted under the key
             // bytes. DecryptString expects that layout, with a 16-byte hash first.
-            if (this.colorSet == 0)
+            if (this.serviceParamEncryptionMode == ServiceParamEncryptionMode.RSA)
             {
                 // The same algorithm argument must be used here and in DecryptString, or the hash
                 // check fails.
@@ -879,7 +879,7 @@ namespace LogicNP.CryptoLicensing
         [MethodImpl(MethodImplOptions.PreserveSig)]
         public string DecryptString(string str)
         {
-            if (this.colorSet == ServiceParamEncryptionMode.None)
+            if (this.serviceParamEncryptionMode == ServiceParamEncryptionMode.None)
             {
                 return str;
             }
@@ -890,7 +890,7 @@ namespace LogicNP.CryptoLicensing
             string result = SelectionDictionary.filterList;
             // Input that is not Base64 throws here from Convert.FromBase64String.
             byte[] data = Convert.FromBase64String(str);
-            if (this.colorSet == 0)
+            if (this.serviceParamEncryptionMode == ServiceParamEncryptionMode.RSA)
             {
                 byte[] hash;
                 byte[] encrypted;

@@ -35,12 +35,12 @@ namespace LogicNP.CryptoLicensing
 
 	public class LoadSaveCustomInfoEventArgs : EventArgs
 	{
-		internal byte[] filterList;
-		internal bool userDataInitialized;
+		internal byte[] data;
+		internal bool handled;
 
 		public LoadSaveCustomInfoEventArgs(byte[] data)
 		{
-			this.filterList = data;
+			this.data = data;
 		}
 
 		/// <summary>
@@ -48,8 +48,8 @@ namespace LogicNP.CryptoLicensing
 		/// </summary>
 		public byte[] Data
 		{
-			get { return this.filterList; }
-			set { this.filterList = value; }
+			get { return this.data; }
+			set { this.data = value; }
 		}
 
 		/// <summary>
@@ -58,8 +58,8 @@ namespace LogicNP.CryptoLicensing
 		/// </summary>
 		public bool Handled
 		{
-			get { return this.userDataInitialized; }
-			set { this.userDataInitialized = value; }
+			get { return this.handled; }
+			set { this.handled = value; }
 		}
 	}
 

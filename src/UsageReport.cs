@@ -359,17 +359,17 @@ namespace LogicNP.CryptoLicensing
 
 		public UsageReportFeature RecordFeature(string featureName)
 		{
-			return RecordFeatureCore(featureName, DialogTree.filterList);
+			return RecordFeatureCore(featureName, DialogTree.Use);
 		}
 
 		public UsageReportFeature RecordFeatureStart(string featureName)
 		{
-			return RecordFeatureCore(featureName, DialogTree.userDataInitialized);
+			return RecordFeatureCore(featureName, DialogTree.Start);
 		}
 
 		public UsageReportFeature RecordFeatureEnd(string featureName)
 		{
-			return RecordFeatureCore(featureName, DialogTree.parentGenerator);
+			return RecordFeatureCore(featureName, DialogTree.End);
 		}
 
 		internal UsageReportFeature RecordFeatureCore(string featureName, DialogTree mode)
@@ -380,12 +380,12 @@ namespace LogicNP.CryptoLicensing
 			UpdateTimes();
 
 			DateTime now = DateTime.UtcNow;
-			if (mode == DialogTree.filterList)
+			if (mode == DialogTree.Use)
 			{
 				result = new UsageReportFeature(featureName, now, now);
 				this.features.Add(result);
 			}
-			else if (mode == DialogTree.userDataInitialized)
+			else if (mode == DialogTree.Start)
 			{
 				result = new UsageReportFeature(featureName, now, UsageReport.openEndTime);
 				this.features.Add(result);

@@ -8,19 +8,19 @@ namespace LogicNP.CryptoLicensing.NetStandard
 	/// </summary>
 	internal class DeploymentSerializer
 	{
-		internal CryptoLicense filterList;
-		internal Dictionary<string, string> userDataInitialized;
+		internal CryptoLicense license;
+		internal Dictionary<string, string> values;
 
 		internal DeploymentSerializer(CryptoLicense license)
 		{
-			this.filterList = license;
+			this.license = license;
 			this.TogglePlugin();
 		}
 
 		internal void TogglePlugin()
 		{
 			Dictionary<string, string> values = new Dictionary<string, string>();
-			byte[] data = this.filterList.LoadCustomInfo();
+			byte[] data = this.license.LoadCustomInfo();
 			if (!WindowInfo.PublishEmulator(data))
 			{
 				BinaryReader reader = new BinaryReader(new MemoryStream(data));
@@ -30,15 +30,15 @@ namespace LogicNP.CryptoLicensing.NetStandard
 					values[key] = reader.ReadBoolean() ? reader.ReadString() : null;
 				}
 			}
-			this.userDataInitialized = values;
+			this.values = values;
 		}
 
-		internal void SortStore()
+		internal void Save()
 		{
 			MemoryStream stream = new MemoryStream();
 			BinaryWriter writer = new BinaryWriter(stream);
-			writer.Write(this.userDataInitialized.Count);
-			foreach (KeyValuePair<string, string> pair in this.userDataInitialized)
+			writer.Write(this.values.Count);
+			foreach (KeyValuePair<string, string> pair in this.values)
 			{
 				writer.Write(pair.Key);
 				writer.Write(pair.Value != null);
@@ -46,7 +46,7 @@ namespace LogicNP.CryptoLicensing.NetStandard
 					writer.Write(pair.Value);
 			}
 			writer.Flush();
-			this.filterList.SaveCustomInfo(stream.ToArray());
+			this.license.SaveCustomInfo(stream.ToArray());
 		}
 	}
 }

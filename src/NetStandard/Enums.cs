@@ -103,8 +103,8 @@ namespace LogicNP.CryptoLicensing.NetStandard
 	/// </summary>
 	internal enum DialogTree
 	{
-		filterList,
-		userDataInitialized,
-		parentGenerator
+		Use,
+		Start,
+		End
 	}
 }
