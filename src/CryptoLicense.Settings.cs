@@ -867,7 +867,7 @@ namespace LogicNP.CryptoLicensing
             {
                 // The same algorithm argument must be used here and in DecryptString, or the hash
                 // check fails.
-                byte[] hash = EmulatorOptions.DisposeAddin(data, 32771u);
+                byte[] hash = EmulatorOptions.DisposeAddin(data, EmulatorOptions.MD5AlgorithmId);
                 byte[] encrypted = ToolbarService.NavigateEmulator(data, this.fontList);
                 return Convert.ToBase64String(WindowInfo.FindServer(new byte[][] { hash, encrypted }));
             }
@@ -897,7 +897,7 @@ namespace LogicNP.CryptoLicensing
                 // The first 16 bytes are split off as the hash, and the rest is the ciphertext.
                 WindowInfo.GenerateDockingPane(data, out hash, out encrypted, 16);
                 byte[] decrypted = ToolbarService.TogglePlugin(encrypted, this.fontList);
-                byte[] computedHash = EmulatorOptions.DisposeAddin(decrypted, 32771u);
+                byte[] computedHash = EmulatorOptions.DisposeAddin(decrypted, EmulatorOptions.MD5AlgorithmId);
                 // The recomputed hash must match all 16 bytes. A mismatch throws, and callers
                 // record it as NotValidated.
                 if (WindowInfo.ListPane(hash, 0, computedHash, 0, 16))

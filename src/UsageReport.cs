@@ -168,7 +168,7 @@ namespace LogicNP.CryptoLicensing
 
 			// When the hash call returns bytes, the user name is replaced by their Base64 text;
 			// otherwise the raw name stays.
-			byte[] hash = EmulatorOptions.DisposeAddin(userID, 32771u);
+			byte[] hash = EmulatorOptions.DisposeAddin(userID, EmulatorOptions.MD5AlgorithmId);
 			if (hash != null && hash.Length > 0)
 				userID = Convert.ToBase64String(hash);
 
@@ -250,7 +250,7 @@ namespace LogicNP.CryptoLicensing
 					{
 						foreach (System.Collections.DictionaryEntry e in f.CustomData)
 						{
-							string data = e.Value != null ? e.Value.ToString() : SelectionDictionary.filterList;
+							string data = e.Value != null ? e.Value.ToString() : null;
 							wr.WriteStartElement("Data");
 							wr.WriteAttributeString("Name", e.Key.ToString());
 							if (data != null)
@@ -293,12 +293,12 @@ namespace LogicNP.CryptoLicensing
 				report.os = root.GetAttribute("OS", string.Empty);
 				report.startTime = root.GetAttribute("StartTime", DateTime.MinValue);
 				report.endTime = root.GetAttribute("EndTime", DateTime.MaxValue);
-				report.systemMemory = root.GetAttribute("SystemMemory", (int)0);
+				report.systemMemory = root.GetAttribute("SystemMemory", 0);
 				report.screenResolution = root.GetAttribute("ScreenResolution", string.Empty);
 				report.appName = root.GetAttribute("AppName", string.Empty);
-				report.appVersion = root.GetAttribute("AppVersion", (float)0);
+				report.appVersion = root.GetAttribute("AppVersion", 0f);
 				// A missing CLRVersion attribute reads as 2, unlike AppVersion, which reads as 0.
-				report.clrVersion = root.GetAttribute("CLRVersion", (float)2);
+				report.clrVersion = root.GetAttribute("CLRVersion", 2f);
 
 				foreach (PackageService node in root.Children)
 				{
@@ -317,10 +317,10 @@ namespace LogicNP.CryptoLicensing
 						{
 							foreach (PackageService dataNode in node.Children)
 							{
-								name = dataNode.GetAttribute("Name", SelectionDictionary.filterList);
+								name = dataNode.GetAttribute("Name", null);
 								if (name != null)
 								{
-									string value = dataNode.GetAttribute("Value", SelectionDictionary.filterList);
+									string value = dataNode.GetAttribute("Value", null);
 									feature.CustomData[name] = value;
 								}
 							}
@@ -374,9 +374,8 @@ namespace LogicNP.CryptoLicensing
 
 		internal UsageReportFeature RecordFeatureCore(string featureName, DialogTree mode)
 		{
-			// Whatever BuilderSet.filterList holds is returned for an end call that finds no open
-			// feature of that name.
-			UsageReportFeature result = BuilderSet.filterList;
+			// null is returned for an end call that finds no open feature of that name.
+			UsageReportFeature result = null;
 			UpdateTimes();
 
 			DateTime now = DateTime.UtcNow;

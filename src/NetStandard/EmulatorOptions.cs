@@ -10,7 +10,7 @@ namespace LogicNP.CryptoLicensing.NetStandard
 	/// </summary>
 	internal static class EmulatorOptions
 	{
-		private const uint MD5AlgorithmId = 32771u;
+		internal const uint MD5AlgorithmId = 32771u;
 		private const uint PublicBlobMagic = 0x31415352;
 		private const uint PrivateBlobMagic = 0x32415352;
 

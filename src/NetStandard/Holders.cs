@@ -19,7 +19,6 @@ namespace LogicNP.CryptoLicensing.NetStandard
 	internal static class AssemblyEditor { internal static Type filterList; }
 	internal static class DeviceCollection { internal static object[] filterList; }
 	internal static class OptionsStream { internal static Exception filterList; }
-	internal static class BuilderSet { internal static UsageReportFeature filterList; }
 
 	internal static class EditorSettings
 	{
