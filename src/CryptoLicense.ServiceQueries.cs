@@ -86,10 +86,9 @@ namespace LogicNP.CryptoLicensing {
 				// whereas any exception below yields null. Callers must handle both.
 				if (WindowInfo.PublishEmulator(str))
 					return map;
-				string text = str;
 				string[] separators = EditorSettings.DisposeAddin(1);
 				separators[0] = separator;
-				foreach (string s in WindowInfo.FormatStream(text, separators)) {
+				foreach (string s in WindowInfo.FormatStream(str, separators)) {
 					// Only the first '=' splits key from value; segments without '=' are skipped
 					// and a segment starting with '=' gives an empty key.
 					int k = s.IndexOf('=');

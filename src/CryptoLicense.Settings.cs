@@ -44,10 +44,10 @@ namespace LogicNP.CryptoLicensing
             this.timerHandle = src.timerHandle;
             // This runs last because it clears fields on src. Anything that reads those src fields
             // has to come before this call.
-            this.ConnectLine(src);
+            this.MoveRunningStateFrom(src);
         }
 
-        private void ConnectLine(CryptoLicense src)
+        private void MoveRunningStateFrom(CryptoLicense src)
         {
             this.nextPath = src.nextPath;
             // Ownership moves here: each field is taken from src, then src is reset to a fixed
@@ -744,19 +744,19 @@ namespace LogicNP.CryptoLicensing
             {
                 // When no path has been set, one is derived from the validation key. A failed
                 // derivation yields an empty string, and the next read tries again.
-                if ((this.fontToken == null) || (this.fontToken.Length == 0))
+                if ((this.isolatedStoragePath == null) || (this.isolatedStoragePath.Length == 0))
                 {
-                    this.fontToken = this.AddIcon();
+                    this.isolatedStoragePath = this.DeriveIsolatedStoragePath();
                 }
-                return this.fontToken;
+                return this.isolatedStoragePath;
             }
             set
             {
-                this.fontToken = value;
+                this.isolatedStoragePath = value;
             }
         }
 
-        private string AddIcon()
+        private string DeriveIsolatedStoragePath()
         {
             try
             {
@@ -868,7 +868,7 @@ namespace LogicNP.CryptoLicensing
                 // The same algorithm argument must be used here and in DecryptString, or the hash
                 // check fails.
                 byte[] hash = EmulatorOptions.DisposeAddin(data, EmulatorOptions.MD5AlgorithmId);
-                byte[] encrypted = ToolbarService.NavigateEmulator(data, this.fontList);
+                byte[] encrypted = ToolbarService.Encrypt(data, this.fontList);
                 return Convert.ToBase64String(WindowInfo.FindServer(new byte[][] { hash, encrypted }));
             }
             // Other modes transform the bytes in place and return them as Base64 without any hash.
@@ -896,7 +896,7 @@ namespace LogicNP.CryptoLicensing
                 byte[] encrypted;
                 // The first 16 bytes are split off as the hash, and the rest is the ciphertext.
                 WindowInfo.GenerateDockingPane(data, out hash, out encrypted, 16);
-                byte[] decrypted = ToolbarService.TogglePlugin(encrypted, this.fontList);
+                byte[] decrypted = ToolbarService.Decrypt(encrypted, this.fontList);
                 byte[] computedHash = EmulatorOptions.DisposeAddin(decrypted, EmulatorOptions.MD5AlgorithmId);
                 // The recomputed hash must match all 16 bytes. A mismatch throws, and callers
                 // record it as NotValidated.

@@ -168,7 +168,7 @@ namespace LogicNP.CryptoLicensing
 		internal Dictionary<LicenseStatus, Exception> parentUri = new Dictionary<LicenseStatus, Exception>();
 		internal NetworkHelper reasonEnabled = NetworkHelper.nextVariable;
 		internal LicenseStorageMode parentValues = LicenseStorageMode.ToRegistry;
-		internal string previousMessage = String.Empty, fontToken = String.Empty, rootPath = String.Empty, nodeInstance = String.Empty;
+		internal string previousMessage = String.Empty, isolatedStoragePath = String.Empty, rootPath = String.Empty, nodeInstance = String.Empty;
 
 		#region Constructors
 

@@ -11,7 +11,7 @@ namespace LogicNP.CryptoLicensing.NetStandard
 	/// </summary>
 	internal static class ToolbarService
 	{
-		internal static byte[] NavigateEmulator(byte[] data, byte[] key)
+		internal static byte[] Encrypt(byte[] data, byte[] key)
 		{
 			EmulatorOptions.KeyBlob blob = new EmulatorOptions.KeyBlob(key);
 			byte[] plain = WindowInfo.FindServer(new byte[][] { BitConverter.GetBytes(data.Length), data });
@@ -26,7 +26,7 @@ namespace LogicNP.CryptoLicensing.NetStandard
 			return result.ToArray();
 		}
 
-		internal static byte[] TogglePlugin(byte[] data, byte[] key)
+		internal static byte[] Decrypt(byte[] data, byte[] key)
 		{
 			EmulatorOptions.KeyBlob blob = new EmulatorOptions.KeyBlob(key);
 			if (data.Length == 0 || data.Length % blob.Length != 0)
