@@ -86,7 +86,7 @@ namespace LogicNP.CryptoLicensing {
 				// whereas any exception below yields null. Callers must handle both.
 				if (WindowInfo.PublishEmulator(str))
 					return map;
-				string[] separators = EditorSettings.DisposeAddin(1);
+				string[] separators = new string[1];
 				separators[0] = separator;
 				foreach (string s in WindowInfo.FormatStream(str, separators)) {
 					// Only the first '=' splits key from value; segments without '=' are skipped
@@ -174,11 +174,11 @@ namespace LogicNP.CryptoLicensing {
 			int iRet = Int32.MaxValue;
 			try {
 				//Create data to send
-				string[] keys = EditorSettings.DisposeAddin(3);
+				string[] keys = new string[3];
 				keys[0] = "licenseCode";
 				keys[1] = "machineCodeString";
 				keys[2] = "settingsFilePath";
-				string[] valueArray = EditorSettings.DisposeAddin(3);
+				string[] valueArray = new string[3];
 				valueArray[0] = EncryptString(this.PublishMenuItem());
 				valueArray[1] = Convert.ToBase64String(this.GetLocalMachineCode());
 				valueArray[2] = nodeInstance;
@@ -203,11 +203,11 @@ namespace LogicNP.CryptoLicensing {
 			int iRet = Int32.MaxValue;
 			try {
 				//Create data to send
-				string[] keys = EditorSettings.DisposeAddin(3);
+				string[] keys = new string[3];
 				keys[0] = "licenseCode";
 				keys[1] = "machineCodeString";
 				keys[2] = "settingsFilePath";
-				string[] valueArray = EditorSettings.DisposeAddin(3);
+				string[] valueArray = new string[3];
 				valueArray[0] = EncryptString(this.PublishMenuItem());
 				valueArray[1] = Convert.ToBase64String(this.GetLocalMachineCode());
 				valueArray[2] = nodeInstance;
@@ -498,15 +498,15 @@ namespace LogicNP.CryptoLicensing {
 		public Exception PingLicenseService() {
 			// The response content is ignored; only whether QueryWebService throws decides the
 			// result.
-			Exception retE = OptionsStream.filterList;
+			Exception retE = null;
 			try {
 				//Create data to send
-				string[] keys = EditorSettings.DisposeAddin(1);
+				string[] keys = new string[1];
 				keys[0] = "settingsFilePath";
-				string[] valueArray = EditorSettings.DisposeAddin(1);
+				string[] valueArray = new string[1];
 				valueArray[0] = nodeInstance;
 				//Call web service function
-				string temp = this.QueryWebService("PingLicenseService", keys, valueArray);
+				this.QueryWebService("PingLicenseService", keys, valueArray);
 			} catch (Exception e) {
 				retE = e;
 			};
@@ -519,11 +519,11 @@ namespace LogicNP.CryptoLicensing {
 		public bool EnableInLicenseService() {
 			try {
 				//Create data to send
-				string[] keys = EditorSettings.DisposeAddin(3);
+				string[] keys = new string[3];
 				keys[0] = "licenseCode";
 				keys[1] = "machineCodeString";
 				keys[2] = "settingsFilePath";
-				string[] valueArray = EditorSettings.DisposeAddin(3);
+				string[] valueArray = new string[3];
 				valueArray[0] = EncryptString(this.parentGenerator);
 				valueArray[1] = Convert.ToBase64String(this.GetLocalMachineCode());
 				valueArray[2] = nodeInstance;
@@ -546,11 +546,11 @@ namespace LogicNP.CryptoLicensing {
 		public bool DisableInLicenseService() {
 			try {
 				//Create data to send
-				string[] keys = EditorSettings.DisposeAddin(3);
+				string[] keys = new string[3];
 				keys[0] = "licenseCode";
 				keys[1] = "machineCodeString";
 				keys[2] = "settingsFilePath";
-				string[] valueArray = EditorSettings.DisposeAddin(3);
+				string[] valueArray = new string[3];
 				valueArray[0] = EncryptString(this.parentGenerator);
 				valueArray[1] = Convert.ToBase64String(this.GetLocalMachineCode());
 				valueArray[2] = nodeInstance;
@@ -643,7 +643,7 @@ namespace LogicNP.CryptoLicensing {
 		/// is delegated to the user of the licensing module through the CryptoLicense.OnLoadCustomInfo event.</remarks>
 		protected internal virtual byte[] LoadCustomInfo() {
 			if (this.loadCustomInfoHandler != null) {
-				LoadSaveCustomInfoEventArgs args = new LoadSaveCustomInfoEventArgs(AssemblyLayout.filterList);
+				LoadSaveCustomInfoEventArgs args = new LoadSaveCustomInfoEventArgs(null);
 				this.loadCustomInfoHandler(this, args);
 				// A handler that does not set Handled falls through to isolated
 				// storage, even though it ran.
@@ -654,7 +654,7 @@ namespace LogicNP.CryptoLicensing {
 			// evaluation file derived from parentGenerator alone. Load and Save must derive the
 			// name identically, including the brace trimming.
 			string fileName = WindowInfo.ReduceView(this.parentGenerator + "Custom");
-			char[] braces = GroupScope.DisposeAddin(2);
+			char[] braces = new char[2];
 			braces[0] = '{';
 			braces[1] = '}';
 			fileName = fileName.Trim(braces);
@@ -663,8 +663,8 @@ namespace LogicNP.CryptoLicensing {
 					using (IsolatedStorageFileStream isfs = new IsolatedStorageFileStream(fileName, FileMode.Open, storageFile)) {
 						// The buffer is sized to the whole file. A missing file or any I/O error
 						// yields null.
-						byte[] custInfo = DirectoryAttribute.DisposeAddin((int)isfs.Length);
-						int iRead = isfs.Read(custInfo, 0, custInfo.Length);
+						byte[] custInfo = new byte[isfs.Length];
+						isfs.Read(custInfo, 0, custInfo.Length);
 						return custInfo;
 					}
 				}
@@ -708,7 +708,7 @@ namespace LogicNP.CryptoLicensing {
 			}
 
 			string fileName = WindowInfo.ReduceView(this.parentGenerator + "Custom");
-			char[] braces = GroupScope.DisposeAddin(2);
+			char[] braces = new char[2];
 			braces[0] = '{';
 			braces[1] = '}';
 			fileName = fileName.Trim(braces);

@@ -279,7 +279,7 @@ namespace LogicNP.CryptoLicensing
             {
                 throw new ArgumentNullException("profileName");
             }
-            string str = SelectionDictionary.filterList;
+            string str = null;
             try
             {
                 string[] defaultValue = new string[] { "profileName", "settingsFilePath" };
@@ -292,7 +292,7 @@ namespace LogicNP.CryptoLicensing
                 this.parentUri[LicenseStatus.NotValidated] = exception;
                 // On failure the error is recorded under NotValidated and the default string is
                 // returned instead of throwing.
-                return SelectionDictionary.filterList;
+                return null;
             }
             return str;
         }
@@ -381,7 +381,7 @@ namespace LogicNP.CryptoLicensing
 
         public string Base64StringToBase32String(string base64String)
         {
-            string str = SelectionDictionary.filterList;
+            string str = null;
             try
             {
                 // A decoding failure in either direction is swallowed and returns the default
@@ -400,7 +400,7 @@ namespace LogicNP.CryptoLicensing
 
         public string Base32StringToBase64String(string base32String)
         {
-            string str = SelectionDictionary.filterList;
+            string str = null;
             try
             {
                 byte[] data = WindowInfo.NavigateAssembly(base32String);
@@ -887,7 +887,7 @@ namespace LogicNP.CryptoLicensing
             {
                 return string.Empty;
             }
-            string result = SelectionDictionary.filterList;
+            string result = null;
             // Input that is not Base64 throws here from Convert.FromBase64String.
             byte[] data = Convert.FromBase64String(str);
             if (this.serviceParamEncryptionMode == ServiceParamEncryptionMode.RSA)
